@@ -1,7 +1,7 @@
 namespace ChestPreview;
 
 /// <summary>
-/// Orders preview items by item name, value or weight.
+/// Orders preview items by item name, value or weight, or keeps them in slot order (None).
 /// </summary>
 internal enum ChestSortType
 {
@@ -9,5 +9,7 @@ internal enum ChestSortType
 
     Value,
 
-    Weight
+    Weight,
+
+    None
 }
