@@ -12,9 +12,9 @@ namespace TMPro
         public Material material;
     }
 
-    public enum FontStyles { Normal = 0, Bold = 1, Italic = 2 }
-    public enum TextAlignmentOptions { Left, Center, Right, MidlineLeft, Midline, MidlineRight }
-    public enum TextOverflowModes { Overflow, Ellipsis, Truncate }
+    public enum FontStyles { Normal = 0, Italic = 2 }
+    public enum TextAlignmentOptions { Center, MidlineLeft }
+    public enum TextOverflowModes { Overflow, Ellipsis }
     public enum TextWrappingModes { NoWrap, Normal }
 
     public abstract class TMP_Text : MaskableGraphic

@@ -40,7 +40,7 @@ namespace UnityEngine.UI
 
     public class GridLayoutGroup : MonoBehaviour
     {
-        public enum Corner { UpperLeft, UpperRight, LowerLeft, LowerRight }
+        public enum Corner { UpperLeft }
         public enum Axis { Horizontal, Vertical }
         public enum Constraint { Flexible, FixedColumnCount, FixedRowCount }
 
