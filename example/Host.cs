@@ -62,7 +62,7 @@ public static class Host
                     m_icons = new[] { new Sprite { name = parts[0] } },
                 };
             }
-            ItemDrop.ItemData item = new ItemDrop.ItemData { m_shared = data, m_stack = int.Parse(parts[1]), m_gridPos = new Vector2i(items.Count % 6, items.Count / 6) };
+            ItemDrop.ItemData item = new ItemDrop.ItemData { m_shared = data, m_stack = int.Parse(parts[1]), m_gridPos = new Vector2i(items.Count % container.m_width, items.Count / container.m_width) };
             if (parts.Length > 4)
             {
                 item.m_quality = int.Parse(parts[4]);
@@ -78,11 +78,12 @@ public static class Host
     public static List<string> OverlayLines()
     {
         List<string> lines = new List<string>();
-        TextMeshProUGUI[] texts = Find(OverlayName)?.GetComponentsInChildren<TextMeshProUGUI>() ?? new TextMeshProUGUI[0];
+        GameObject overlay = Find(OverlayName);
+        TextMeshProUGUI[] texts = overlay?.GetComponentsInChildren<TextMeshProUGUI>() ?? new TextMeshProUGUI[0];
         if (texts.Length == 0)
             return lines;
         lines.Add(Visible(texts[0].text));
-        foreach (LayoutElement row in Find(OverlayName).GetComponentsInChildren<LayoutElement>())
+        foreach (LayoutElement row in overlay.GetComponentsInChildren<LayoutElement>())
             lines.Add((row.GetComponentsInChildren<Image>().Length > 0 ? "[icon] " : "       ") + Visible(row.GetComponentsInChildren<TextMeshProUGUI>()[0].text));
         return lines;
     }
