@@ -28,6 +28,6 @@ internal static class PlayerUpdateHoverPatch
             return;
         }
 
-        ChestTarget.SetFromHoverObject(((Humanoid)__instance).GetHoverObject());
+        ChestTarget.SetFromHoverObject(__instance.GetHoverObject());
     }
 }

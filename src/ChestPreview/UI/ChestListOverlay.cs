@@ -1218,7 +1218,7 @@ namespace ChestPreview.UI
         {
             ItemDrop.ItemData.SharedData shared = entry.Item?.m_shared;
             if (shared == null) return 0f;
-            return shared.m_weight * (float)entry.Stack;
+            return shared.m_weight * entry.Stack;
         }
 
         private string BuildMergeKey(ItemDrop.ItemData item)
@@ -1259,7 +1259,7 @@ namespace ChestPreview.UI
                     // The hover name is preferred because it reflects any name the container
                     // itself reports. If it is empty, the fallbacks are the container name, then
                     // the inventory name, then the piece name.
-                    var hover = ((Hoverable)container).GetHoverName();
+                    var hover = container.GetHoverName();
                     if (!string.IsNullOrEmpty(hover))
                         return Localize(hover);
                 }
