@@ -68,15 +68,15 @@ namespace ChestPreview.UI
         private string       _boundCapacityFormat;
 
         private bool _uiBuilt;
-        private float _panelWidth = 300f;
+        private float _panelWidth = DefaultMinPanelWidth;
         private float _listContentHeight;
 
         // Multi-column layout state.
         private int   _layoutColumns     = 1;
         private int   _layoutRowsPerColumn = 1;
-        private float _layoutRowHeight   = 31f;
-        private float _layoutIconSize    = 27f;
-        private float _layoutItemFontSize = 21f;
+        private float _layoutRowHeight   = RowHeight;
+        private float _layoutIconSize    = IconSize;
+        private float _layoutItemFontSize = ItemFontSize;
 
         private float _padL = 12f, _padR = 12f, _padT = 8f, _padB = 10f;
 
