@@ -133,7 +133,7 @@ namespace ChestPreview.UI
             {
                 // Do not even create the UI until a Valheim font is available, so a
                 // LiberationSans-based atlas can never be rasterized.
-                if (!TryResolveGameFont(out TMP_FontAsset font, out Material material, out float size, out Color color))
+                if (!TryResolveGameFont(out _, out _, out _, out _))
                     return;
 
                 BuildUi();
@@ -856,7 +856,7 @@ namespace ChestPreview.UI
             // Measuring needs an active panel. When the panel is hidden it is turned on at alpha
             // 0, and only the alpha is restored afterwards. The panel and canvas stay enabled, and
             // Tick shows them next anyway.
-            using (var scope = BeginInvisibleMeasureScope())
+            using (BeginInvisibleMeasureScope())
             {
                 float panelWidth = MeasurePanelWidth(showIcons, total);
                 ApplyPanelSize(panelWidth, panelHeight);
