@@ -1,7 +1,5 @@
 using BepInEx.Configuration;
 using Jotunn.Extensions;
-using Jotunn.Utils;
-using ChestPreview;
 using HarmonyLib;
 using System.Collections.Generic;
 

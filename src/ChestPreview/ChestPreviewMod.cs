@@ -1,8 +1,6 @@
 using BepInEx;
 using ChestPreview.UI;
-using CyvaNix.ModSettings;
 using HarmonyLib;
-using System;
 using UnityEngine;
 
 namespace ChestPreview

@@ -1,5 +1,4 @@
 using HarmonyLib;
-using ChestPreview;
 using UnityEngine;
 
 namespace ChestPreview
