@@ -55,9 +55,8 @@ namespace CyvaNix.ModSettings
             Vector2 half  = parent.rect.size / 2f;
             Vector2 size  = Target.rect.size;
             position.x = Mathf.Clamp(position.x, -half.x - size.x / 2f + 80f, half.x + size.x / 2f - 80f);
-            // The lower bound simplifies to -half.y - size.y/2 + 80, so at least 80 units stay on
-            // screen at the bottom as well.
-            position.y = Mathf.Clamp(position.y, -half.y + size.y / 2f - size.y + 80f, half.y - size.y / 2f);
+            // At least 80 units stay on screen at the bottom as well.
+            position.y = Mathf.Clamp(position.y, -half.y - size.y / 2f + 80f, half.y - size.y / 2f);
             return position;
         }
     }
