@@ -80,7 +80,7 @@ namespace ChestPreview.UI
 
         private float _padL = 12f, _padR = 12f, _padT = 8f, _padB = 10f;
 
-        // Base size = what we had before. Only cap it (never shrink below it).
+        // Panel widths used until the settings are bound.
         private const float DefaultMinPanelWidth = 300f;
         private const float DefaultMaxPanelWidth = 470f;
         private const float ContentRightPad = 28f;
